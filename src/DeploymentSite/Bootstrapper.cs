@@ -11,7 +11,7 @@ namespace LanlaNex.Designer.DeploymentSite
   public sealed class Bootstrapper
   {
     private const string EXE_EXTENSION = ".EXE";
-    private const string CONFIG_EXTENSION = ".CONFIG";
+    private const string CONFIG_EXTENSION = ".config";
     private const string PACKED_FILES_RESOURCE_NAME = "PackedFiles.resources";
 
     private Bootstrapper()
@@ -42,12 +42,11 @@ namespace LanlaNex.Designer.DeploymentSite
         ParseCommandLineArguments(argsRemaining, out logFileName, out unpackDirectory);
 
         // if there is logfile name then strip the qoutes
-        if (logFileName.Length > 3)
+        if (logFileName.Length > 2)
           logFileName = DeQuoteIt(logFileName);
 
-        // Only values longer than three characters are dequoted; shorter ones are taken as they
-        // stand.
-        if (unpackDirectory.Length > 3)
+        // Parsing quoted the value, so even a one-character value is three characters long.
+        if (unpackDirectory.Length > 2)
           unpackDirectory = DeQuoteIt(unpackDirectory);
 
         //if there is a user specified directory use it to unpack the files
@@ -270,9 +269,7 @@ namespace LanlaNex.Designer.DeploymentSite
               }
             }
           }
-          // The lower-case name opens the same file because Windows file names are
-          // case-insensitive.
-          ExtractFiles(Path.Combine(tempDirectoryPath, "deploy.zip"), tempDirectoryPath);
+          ExtractFiles(Path.Combine(tempDirectoryPath, "Deploy.zip"), tempDirectoryPath);
         }
       }
 
@@ -366,9 +363,8 @@ namespace LanlaNex.Designer.DeploymentSite
 
     static void UpdateConfig(string executable, string passedLogFileName)
     {
-      // Upper-casing lets the .exe suffix match in any case; the config path is then upper case,
-      // which Windows treats as the same file.
-      string configFileName = executable.ToUpper().Replace(EXE_EXTENSION, CONFIG_EXTENSION);
+      // The config sits beside the installer under its name, with the .exe suffix swapped.
+      string configFileName = Path.ChangeExtension(executable, CONFIG_EXTENSION);
       string msg = "";
       if (!File.Exists(configFileName))
       {
@@ -456,14 +452,14 @@ namespace LanlaNex.Designer.DeploymentSite
         p.Start();
 
         // Standard error is redirected but never read, so a child writing a lot to it can block.
-        while (!p.WaitForExit(1000))
+        do
         {
           string line;
           while (null != (line = p.StandardOutput.ReadLine()))
           {
             ConsoleOut(line);
           }
-        }
+        } while (!p.WaitForExit(1000));
 
         exitCode = p.ExitCode;
       }
