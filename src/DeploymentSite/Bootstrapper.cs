@@ -10,7 +10,6 @@ namespace LanlaNex.Designer.DeploymentSite
 {
   public sealed class Bootstrapper
   {
-    private const string EXE_EXTENSION = ".EXE";
     private const string CONFIG_EXTENSION = ".config";
     private const string PACKED_FILES_RESOURCE_NAME = "PackedFiles.resources";
 
