@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace LanlaNex.Designer.Tests
@@ -32,12 +33,16 @@ namespace LanlaNex.Designer.Tests
       start.WorkingDirectory = workDir;
       start.UseShellExecute = false;
       start.RedirectStandardOutput = true;
+      start.RedirectStandardError = true;
       start.EnvironmentVariables["MONO_IOMAP"] = "all";
       using (Process p = Process.Start(start))
       {
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
+        p.BeginErrorReadLine();
+        Task<string> output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(60000))
+          p.Kill();
+        Assert.True(p.HasExited && output.Wait(5000), "the bootstrapper did not finish");
+        return output.Result;
       }
     }
 
@@ -50,6 +55,25 @@ namespace LanlaNex.Designer.Tests
       string tmpDir = Regex.Match(output, @"Deleting folder (.*)\.\.\.").Groups[1].Value;
       Assert.StartsWith(Path.GetTempPath(), tmpDir);
       Assert.False(Directory.Exists(tmpDir));
+    }
+
+    [Fact]
+    public void InstallerWritingMuchToStandardErrorDoesNotHang()
+    {
+      string output = Run("/ErrorLines 20000");
+
+      Assert.Contains("/ErrorLines\n20000\nProcess exited.\n", output);
+    }
+
+    [Fact]
+    public void UnpackingIntoAnExistingFolderKeepsItsFilesAfterSuccess()
+    {
+      Directory.CreateDirectory(Path.Combine(workDir, "data"));
+      File.WriteAllText(Path.Combine(workDir, "data", "own.txt"), "the user's file");
+
+      Run("/UnpackDirectory data");
+
+      Assert.True(File.Exists(Path.Combine(workDir, "data", "own.txt")));
     }
 
     [Fact]

@@ -19,13 +19,14 @@ namespace LanlaNex.Designer.DeploymentSite
 
     /// <summary>
     /// The finally block runs even when unpacking or parsing throws, so with exitCode still 0 the
-    /// unpack folder is deleted on any exception.
+    /// unpack folder is deleted on any exception, unless it existed before the run.
     /// </summary>
     internal static void UnpackAndRun(string[] args)
     {
       string logFileName = "";
       string unpackDirectory = "";
       string tmpDir = "";
+      bool unpackDirectoryExisted = false;
       int exitCode = 0;
 
       try
@@ -47,6 +48,9 @@ namespace LanlaNex.Designer.DeploymentSite
         // Parsing quoted the value, so even a one-character value is three characters long.
         if (unpackDirectory.Length > 2)
           unpackDirectory = DeQuoteIt(unpackDirectory);
+
+        // a folder that is already there may hold the user's own files
+        unpackDirectoryExisted = Directory.Exists(unpackDirectory);
 
         //if there is a user specified directory use it to unpack the files
         if (!CreateUserSpecifiedDirectory(unpackDirectory, out tmpDir))
@@ -74,18 +78,18 @@ namespace LanlaNex.Designer.DeploymentSite
       }
       finally
       {
-        // delete the folder unless the installer returned an error
-        if (exitCode == 0)
+        // delete the folder unless the installer returned an error, no folder was made yet or
+        // the folder was there before the run
+        if (exitCode == 0 && tmpDir.Length > 0 && !unpackDirectoryExisted)
         {
-          // Deletion is recursive, so a user-specified unpack folder and everything in it is
-          // removed too.
           string msg = string.Format("Deleting folder {0}...", tmpDir);
           ConsoleOut(msg);
           Directory.Delete(tmpDir, true);
         }
         else
         {
-          // A nonzero installer exit code keeps the files for inspection.
+          // A nonzero installer exit code keeps the files for inspection, and a folder that was
+          // there before the run is kept with what was unpacked into it.
           string msg = string.Format("Keeping temporary folder {0}...", tmpDir);
           ConsoleOut(msg);
         }
@@ -135,8 +139,7 @@ namespace LanlaNex.Designer.DeploymentSite
         if (type == BootstrapperArgumentType.ResponseFile)
         {
           string fileName = string.Empty;
-          // When the switch is the last argument, fileName stays empty and File.ReadAllText
-          // throws.
+          // a switch without a file name is not read
           int fileNameIndex = i + 1;
           if (fileNameIndex < args.Count)
           {
@@ -145,6 +148,8 @@ namespace LanlaNex.Designer.DeploymentSite
             else
               break;
           }
+          else
+            break;
 
           string txt = File.ReadAllText(fileName);
           // Tokens split on whitespace only, so a quoted path with spaces in a response file
@@ -228,14 +233,16 @@ namespace LanlaNex.Designer.DeploymentSite
     {
       string tmpDir = Path.GetTempPath();
       // GetTempFileName creates a zero-length file whose name is reused for the folder; the file
-      // itself is left in place.
-      string tmpFile = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+      // is deleted once the folder is made.
+      string tmpFileName = Path.GetTempFileName();
+      string tmpFile = Path.GetFileNameWithoutExtension(tmpFileName);
       string tmpFullPath = Path.Combine(tmpDir, tmpFile);
 
       string msg = string.Format("Creating temp folder {0}", tmpFullPath);
       ConsoleOut(msg);
 
       Directory.CreateDirectory(tmpFullPath);
+      File.Delete(tmpFileName);
       return tmpFullPath;
     }
 
@@ -445,12 +452,12 @@ namespace LanlaNex.Designer.DeploymentSite
         }
 
         p.StartInfo.UseShellExecute = false;
-        p.StartInfo.RedirectStandardError = true;
+        // standard error goes straight to the console, as nothing here reads it
+        p.StartInfo.RedirectStandardError = false;
         p.StartInfo.RedirectStandardOutput = true;
         p.StartInfo.CreateNoWindow = true;
         p.Start();
 
-        // Standard error is redirected but never read, so a child writing a lot to it can block.
         do
         {
           string line;
