@@ -343,8 +343,8 @@ namespace LanlaNex.Designer.DeploymentSite
 
       // Only SourceFile entries with an ExtractedFile child are copied from their packaged
       // location.
-      XmlNodeList dest = document.DocumentElement.SelectNodes("SourceFile[ExtractedFile]");
-      foreach (XmlElement srcFile in dest)
+      XmlNodeList srcFiles = document.DocumentElement.SelectNodes("SourceFile[ExtractedFile]");
+      foreach (XmlElement srcFile in srcFiles)
       {
         string packagedPath = directory;
         XmlElement packFile = (XmlElement)srcFile.SelectSingleNode("PackagedFile");
